@@ -57,64 +57,66 @@ namespace MailsC
                 //Read file
                 if (System.IO.File.Exists(folder + "mail.txt"))
                 {
-                    System.IO.StreamReader sr = new System.IO.StreamReader(folder + "mail.txt", System.Text.Encoding.GetEncoding("Windows-1250"));
-                    // Lines are numbered from 1, and each one's position fixes its field: 1 is
-                    // skipped, 2 to 11 are account, addresses, subject, attachment list and SSL
-                    // flag, and every later line is appended to the HTML body.
-                    while (sr.Peek() != -1)
+                    using (System.IO.StreamReader sr = new System.IO.StreamReader(folder + "mail.txt", System.Text.Encoding.GetEncoding("Windows-1250")))
                     {
-                        IDDelivery++;
-                        Input = sr.ReadLine();
-                        // Line 3 holds the SMTP password, so it is the one line never echoed to
-                        // the console.
-                        if (IDDelivery != 3) { Console.WriteLine(Input); }
-                        switch (IDDelivery)
+                        // Lines are numbered from 1, and each one's position fixes its field: 1 is
+                        // skipped, 2 to 11 are account, addresses, subject, attachment list and SSL
+                        // flag, and every later line is appended to the HTML body.
+                        while (sr.Peek() != -1)
                         {
-                            case 1:
-                                Body = "";
-                                break;
-                            case 2:
-                                smtpuser = Input;
-                                break;
-                            case 3:
-                                smtppass = Input;
-                                break;
-                            case 4:
-                                // A non-numeric port line throws here and goes to the outer
-                                // handler, which logs the error but writes no mail.out at all.
-                                smtpport = int.Parse(Input);
-                                break;
-                            case 5:
-                                smtphost = Input;
-                                break;
-                            case 6:
-                                odkogo = Input;
-                                break;
-                            case 7:
-                                dokogo = Input;
-                                break;
-                            case 8:
-                                Temat = Input;
-                                break;
-                            case 9:
-                                NIP = Input;
-                                break;
-                            case 10:
-                                Plik = Input;
-                                break;
-                            case 11:
-                                // Only the exact text "1" turns SSL on; any other value, including
-                                // "true" or " 1", leaves it off.
-                                ssl = Input == "1" ? true : false;
-                                break;
-                            default: //tekst wiadomości
-                                // Each body line gets CRLF appended, so the body always ends with
-                                // a trailing line break.
-                                Body = Body + Input + "\r\n";
-                                break;
+                            IDDelivery++;
+                            Input = sr.ReadLine();
+                            // Line 3 holds the SMTP password, so it is the one line never echoed to
+                            // the console.
+                            if (IDDelivery != 3) { Console.WriteLine(Input); }
+                            switch (IDDelivery)
+                            {
+                                case 1:
+                                    Body = "";
+                                    break;
+                                case 2:
+                                    smtpuser = Input;
+                                    break;
+                                case 3:
+                                    smtppass = Input;
+                                    break;
+                                case 4:
+                                    // A non-numeric port line throws here and goes to the outer
+                                    // handler, which logs the error but writes no mail.out at all.
+                                    smtpport = int.Parse(Input);
+                                    break;
+                                case 5:
+                                    smtphost = Input;
+                                    break;
+                                case 6:
+                                    odkogo = Input;
+                                    break;
+                                case 7:
+                                    dokogo = Input;
+                                    break;
+                                case 8:
+                                    Temat = Input;
+                                    break;
+                                case 9:
+                                    NIP = Input;
+                                    break;
+                                case 10:
+                                    Plik = Input;
+                                    break;
+                                case 11:
+                                    // Only the exact text "1" turns SSL on; any other value, including
+                                    // "true" or " 1", leaves it off.
+                                    ssl = Input == "1" ? true : false;
+                                    break;
+                                default: //tekst wiadomości
+                                    // Each body line gets CRLF appended, so the body always ends with
+                                    // a trailing line break.
+                                    Body = Body + Input + "\r\n";
+                                    break;
+                            }
                         }
+                        sr.Close();
                     }
-                    sr.Close();
 
                     res = Send(smtpuser, smtppass, smtpport, smtphost, odkogo, dokogo, Temat, Body, NIP, Plik, ssl);
                     Console.WriteLine("ok:" + res);
@@ -170,54 +172,54 @@ namespace MailsC
         {
             try
             {
-                SmtpClient p_SMTPClient = new SmtpClient();
-                MailMessage p_MailMessage = new MailMessage();
-
-                p_SMTPClient.Credentials = new NetworkCredential(smtpuser, smtppass);
-                p_SMTPClient.Port = smtpport;
-                p_SMTPClient.Host = smtphost;
-                p_MailMessage = new MailMessage();
-                p_MailMessage.From = new MailAddress(odkogo);
-
-                // Recipients and attachment paths are separated by semicolons, and empty pieces
-                // are skipped, so doubled or trailing separators do no harm.
-                string[] result = dokogo.Split(new string[] { ";" }, StringSplitOptions.None);
-                for (long a = 0; a < result.Length; a++)
+                using (SmtpClient p_SMTPClient = new SmtpClient())
+                using (MailMessage p_MailMessage = new MailMessage())
+                // Mono's MailMessage.Dispose leaves the attachment files open, so they are disposed too.
+                using (p_MailMessage.Attachments)
                 {
-                    if (result[a] != "")
+                    p_SMTPClient.Credentials = new NetworkCredential(smtpuser, smtppass);
+                    p_SMTPClient.Port = smtpport;
+                    p_SMTPClient.Host = smtphost;
+                    p_MailMessage.From = new MailAddress(odkogo);
+
+                    // Recipients and attachment paths are separated by semicolons, and empty pieces
+                    // are skipped, so doubled or trailing separators do no harm.
+                    string[] result = dokogo.Split(new string[] { ";" }, StringSplitOptions.None);
+                    for (long a = 0; a < result.Length; a++)
                     {
-                        Console.WriteLine("mail:" + result[a]);
-                        p_MailMessage.To.Add(result[a]);
+                        if (result[a] != "")
+                        {
+                            Console.WriteLine("mail:" + result[a]);
+                            p_MailMessage.To.Add(result[a]);
+                        }
                     }
-                }
                 
-                result = Plik.Split(new string[] { ";" }, StringSplitOptions.None);
-                for (long a = 0; a < result.Length; a++)
-                {
-                    if (result[a] != "")
+                    result = Plik.Split(new string[] { ";" }, StringSplitOptions.None);
+                    for (long a = 0; a < result.Length; a++)
                     {
-                        Console.WriteLine("plik:" + result[a]);
-                        // A path that does not exist throws inside Send, and the exception text is
-                        // returned as the error, so nothing is sent.
-                        p_MailMessage.Attachments.Add(new Attachment(result[a]));
+                        if (result[a] != "")
+                        {
+                            Console.WriteLine("plik:" + result[a]);
+                            // A path that does not exist throws inside Send, and the exception text is
+                            // returned as the error, so nothing is sent.
+                            p_MailMessage.Attachments.Add(new Attachment(result[a]));
+                        }
                     }
+                    Console.WriteLine("Wysyłam:" + Temat);
+
+                    p_MailMessage.SubjectEncoding = System.Text.Encoding.GetEncoding("UTF-8");
+                    p_MailMessage.Subject = Temat;
+                    p_MailMessage.IsBodyHtml = true;
+                    p_MailMessage.BodyEncoding = System.Text.Encoding.GetEncoding("UTF-8");
+                    p_MailMessage.Body = Body;
+
+                    p_SMTPClient.DeliveryMethod = SmtpDeliveryMethod.Network;
+                    p_SMTPClient.EnableSsl = ssl;
+
+                    p_SMTPClient.Send(p_MailMessage);
+                    Console.WriteLine("Wysłałem:" + Temat);
+                    return "";
                 }
-                Console.WriteLine("Wysyłam:" + Temat);
-
-                p_MailMessage.SubjectEncoding = System.Text.Encoding.GetEncoding("UTF-8");
-                p_MailMessage.Subject = Temat;
-                p_MailMessage.IsBodyHtml = true;
-                p_MailMessage.BodyEncoding = System.Text.Encoding.GetEncoding("UTF-8");
-                p_MailMessage.Body = Body;
-
-                p_SMTPClient.DeliveryMethod = SmtpDeliveryMethod.Network;
-                p_SMTPClient.EnableSsl = ssl;
-
-                p_SMTPClient.Send(p_MailMessage);
-                p_MailMessage = null;
-                p_SMTPClient = null;
-                Console.WriteLine("Wysłałem:" + Temat);
-                return "";
             }
             catch (Exception exSmtp)
             {
