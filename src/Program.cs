@@ -23,7 +23,7 @@ namespace MailsC
             bool ssl = false;
 
             string Input = "";
-            int IDDelivery = 0;
+            int lineNumber = 0;
             try
             {
                 string res = "";
@@ -64,12 +64,12 @@ namespace MailsC
                         // flag, and every later line is appended to the HTML body.
                         while (sr.Peek() != -1)
                         {
-                            IDDelivery++;
+                            lineNumber++;
                             Input = sr.ReadLine();
                             // Line 3 holds the SMTP password, so it is the one line never echoed to
                             // the console.
-                            if (IDDelivery != 3) { Console.WriteLine(Input); }
-                            switch (IDDelivery)
+                            if (lineNumber != 3) { Console.WriteLine(Input); }
+                            switch (lineNumber)
                             {
                                 case 1:
                                     Body = "";
